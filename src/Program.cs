@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace ObvoLio;
@@ -24,13 +26,18 @@ internal static class Program
     }
 
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
         // Forces TLS 1.2 for outgoing web requests, since .NET Framework 4.8 may otherwise
         // negotiate an older protocol.
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        // A second start shows the running copy's window instead of opening another tray icon.
+        if (EventWaitHandle.TryOpenExisting(TrayApp.ShowEventName, out var running)) { running.Set(); return; }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new TrayApp());
+        // The Run key and the MSFS entry start the program with --background. The loop runs without a
+        // main form: TrayApp stays hidden, and under Mono a hidden main form stops every timer.
+        using var app = new TrayApp(!args.Contains("--background"));
+        Application.Run();
     }
 }

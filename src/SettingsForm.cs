@@ -120,7 +120,7 @@ public sealed class SettingsForm : Form
 
         // Footer
         var log = new LinkLabel { Text = "Open log folder", AutoSize = true, Location = new Point(22, 514), LinkColor = Muted };
-        log.LinkClicked += (_, _) => TrayApp.OpenUrl(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObvoLio"));
+        log.LinkClicked += (_, _) => TrayApp.OpenUrl(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObvoLio"));
         var exit = new LinkLabel { Text = "Exit SimLink", AutoSize = true, Location = new Point(130, 514), LinkColor = Muted };
         exit.LinkClicked += (_, _) => { if (MessageBox.Show(this, "Quit Tordaria SimLink? FlightDeck will fall back to ACARS positions.", "Exit", MessageBoxButtons.YesNo) == DialogResult.Yes) _app.ExitApp(); };
         var close = new Button { Text = "Close", Bounds = new Rectangle(370, 508, 90, 30), FlatStyle = FlatStyle.System };

@@ -5,18 +5,6 @@ using Microsoft.FlightSimulator.SimConnect;
 
 namespace ObvoLio;
 
-public readonly record struct SimPosition(double Lat, double Lon, double Hdg, double GroundSpeed,
-    double Altitude, bool OnGround, string Title);
-
-/// <summary>Extra sim variables for the OOOI engine.</summary>
-public record class SimExtras
-{
-    public double IndAlt, PressAlt, Ias, Vs, Agl;
-    public bool ParkBrake, Beacon, Nav, Strobe, Landing, Taxi, Logo, Belts, GearDown, SpoilersArmed, ApuOn, Battery;
-    public int EnginesRunning, FlapsIdx, XpdrState, ComActKhz, ComStbyKhz;
-    public double WindDir, WindKt, OatC, TatC, SlpMb;
-}
-
 public sealed partial class SimClient : IDisposable
 {
     /// <summary>
@@ -32,6 +20,7 @@ public sealed partial class SimClient : IDisposable
     /// </summary>
     private enum Defs { AptParking = 50, Pos, GsxCouatl, GsxMenuOpen, GsxMenuChoice, GsxRemote, GsxSvc, Ext }
     private enum Evts { ExtSet, ExtToggle, ComStbySetHz }
+    private enum FacReq { }
     private enum Groups { PriorityHighest = 1, Gsx = 10 }
 
     /// <summary>

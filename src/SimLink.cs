@@ -290,7 +290,7 @@ public sealed class SimExtras
 /// <summary>Outcome of one radio tune request.</summary>
 public sealed class TuneResult
 {
-    public TuneResult(string id, bool ok, int gotKhz, string? error)
+    public TuneResult(string id, bool ok, int gotKhz, string? error = null)
     {
         Id = id; Ok = ok; GotKhz = gotKhz; Error = error; At = DateTime.UtcNow;
     }
@@ -541,8 +541,7 @@ public sealed class TrayApp : Form
         }
         set
         {
-            // The Run key is assumed to exist; a null key throws.
-            using var k = Registry.CurrentUser.OpenSubKey(RunKey, true)!;
+            using var k = Registry.CurrentUser.CreateSubKey(RunKey);
             if (value) k.SetValue("ObvoLio", $"\"{Application.ExecutablePath}\" --background");
             else k.DeleteValue("ObvoLio", throwOnMissingValue: false);
         }
