@@ -102,9 +102,10 @@ public sealed class GsxState
             // An unchanged timestamp means nothing new, which keeps this cheap to call on every
             // poll.
             if (stamp == _menuStamp) return false;
-            _menuStamp = stamp;
             var lines = ReadLines(_menuFile);
+            // An empty read is GSX mid-rewrite: the stamp stays unseen so the next poll reads again.
             if (lines.Count == 0) return false;
+            _menuStamp = stamp;
                         // Starts as a failed match so the title fallback below runs when no
                         // Facility line holds a gate.
                         System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Match.Empty;
