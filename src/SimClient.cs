@@ -232,7 +232,8 @@ public sealed partial class SimClient : IDisposable
 
     public bool TryConnect()
     {
-        // A live connection is reused; on COMException _sc is reset so the next call can retry.
+        // A live connection is reused; on COMException a half-built one is disposed and _sc reset
+        // so the next call can retry.
         if (_sc != null) return true;
         try
         {
@@ -312,7 +313,7 @@ public sealed partial class SimClient : IDisposable
             if (_remoteWanted) SetRemote(true);
             return true;
         }
-        catch (COMException) { _sc = null; return false; }
+        catch (COMException) { try { _sc?.Dispose(); } catch { } _sc = null; return false; }
     }
 
     private void OnData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
