@@ -487,7 +487,7 @@ public sealed class TrayApp : Form
     {
         // SimConnect callbacks are pumped only from here, so all sim events arrive on the window
         // thread.
-        if (m.Msg == 0x0402 /* WM_USER + 2 */) { _sim?.Pump(); return; }
+        if (m.Msg == SimClient.WM_USER_SIMCONNECT) { _sim?.Pump(); return; }
         base.WndProc(ref m);
     }
 
