@@ -131,10 +131,8 @@ public sealed partial class SimClient : IDisposable
     {
         // Trims and uppercases, keeps only 3–4 character codes, drops duplicates and takes at most
         // four; an unchanged list returns without new requests.
-        var list = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(
-            System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(icaos, i => (i ?? "").Trim().ToUpperInvariant()),
-                i => i.Length is >= 3 and <= 4)), 4));
+        var list = icaos.Select(i => (i ?? "").Trim().ToUpperInvariant())
+            .Where(i => i.Length is >= 3 and <= 4).Distinct().Take(4).ToArray();
         if (list.SequenceEqual(_wantedApts)) return;
         _wantedApts = list;
         Program.Log("Flight airports: " + string.Join(",", list) + (_sc == null ? " (sim not connected yet)" : ""));
