@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace ObvoLio;
@@ -79,7 +82,7 @@ public sealed partial class SimClient : IDisposable
                 (uint)hz, Groups.PriorityHighest, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
             // The set is sent a second time after 350 ms; _sc is rechecked because a disconnect
             // may happen during the delay.
-            await System.Threading.Tasks.Task.Delay(350);
+            await Task.Delay(350);
             _sc?.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, Evts.ComStbySetHz,
                 (uint)hz, Groups.PriorityHighest, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
         }
@@ -112,11 +115,11 @@ public sealed partial class SimClient : IDisposable
     private sealed class AptParking
     {
         public double Lat, Lon;
-        public readonly System.Collections.Generic.List<(string, double, double)> Spots = new();
+        public readonly List<(string, double, double)> Spots = new();
     }
-    private readonly System.Collections.Generic.Dictionary<string, AptParking> _aptCache = new();
-    private readonly System.Collections.Generic.Dictionary<string, AptParking> _aptPending = new();
-    private readonly System.Collections.Generic.Dictionary<uint, string> _aptByReq = new();
+    private readonly Dictionary<string, AptParking> _aptCache = new();
+    private readonly Dictionary<string, AptParking> _aptPending = new();
+    private readonly Dictionary<uint, string> _aptByReq = new();
     private string[] _wantedApts = Array.Empty<string>();
     /// <summary>
     /// Facility request IDs count up from 1001 so each airport request maps back to its ICAO
@@ -127,7 +130,7 @@ public sealed partial class SimClient : IDisposable
 
     /// <summary>Airports of the current flight (up to four). Their parking is cached for the session;
     /// requesting the same ICAO twice is free.</summary>
-    public void SetAirports(System.Collections.Generic.IEnumerable<string> icaos)
+    public void SetAirports(IEnumerable<string> icaos)
     {
         // Trims and uppercases, keeps only 3–4 character codes, drops duplicates and takes at most
         // four; an unchanged list returns without new requests.
@@ -195,7 +198,7 @@ public sealed partial class SimClient : IDisposable
 
     /// <summary>Uppercase letters and digits only, so spellings of the same gate compare equal.</summary>
     private static string GateKey(string s) =>
-        System.Text.RegularExpressions.Regex.Replace((s ?? "").ToUpperInvariant(), "[^A-Z0-9]", "");
+        Regex.Replace((s ?? "").ToUpperInvariant(), "[^A-Z0-9]", "");
 
     /// <summary>Looks up the gate GSX assigned among the cached parking spots, takes the one
     /// nearest to the aircraft and passes its position on.</summary>
@@ -420,7 +423,7 @@ public sealed partial class SimClient : IDisposable
         if (choice == 14)
         {
             SetLVar(Defs.GsxMenuOpen, 1);
-            await System.Threading.Tasks.Task.Delay(500);
+            await Task.Delay(500);
             SetLVar(Defs.GsxMenuChoice, choice);
             Gsx.HideMenu();
         }

@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -108,11 +109,11 @@ public sealed class GsxState
             _menuStamp = stamp;
                         // Starts as a failed match so the title fallback below runs when no
                         // Facility line holds a gate.
-                        System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Match.Empty;
+                        Match m = Match.Empty;
             foreach (var l in lines)
             {
-                var fm = System.Text.RegularExpressions.Regex.Match(l, @"Facility\s*\[([^\]]+)\]",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var fm = Regex.Match(l, @"Facility\s*\[([^\]]+)\]",
+                    RegexOptions.IgnoreCase);
                 if (fm.Success)
                 {
                     // Only the bracketed part of a Facility line is searched, so "Facility [Gate
@@ -126,7 +127,7 @@ public sealed class GsxState
             if (!m.Success) return false;
             // Inner whitespace is collapsed, so "Gate   12" and "Gate 12" count as the same gate
             // and do not retrigger.
-            var g = System.Text.RegularExpressions.Regex.Replace(m.Groups[1].Value.Trim(), @"\s+", " ");
+            var g = Regex.Replace(m.Groups[1].Value.Trim(), @"\s+", " ");
             if (g == Gate) return false;
             Gate = g;
             // A different facility's coords must not survive the switch.
@@ -141,9 +142,9 @@ public sealed class GsxState
     }
 
     // A parking designation such as "Gate 12", "Stand B 4" or "NE Ramp 7A".
-    static readonly System.Text.RegularExpressions.Regex GateRx = new(
+    static readonly Regex GateRx = new(
         @"\b((?:(?:N|NE|NW|S|SE|SW|E|W)\s+)?(?:Gate|Stand|Parking|Ramp|Remote|Spot|Bay|Apron|Cargo|Dock)(?:\s+[A-Z](?=\s*\d))?\s*(?:No\.?|#)?\s*\d{1,4}[A-Z]?)\b",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Thirteen service slots in the order ToPayload reads them; index 12 is the passenger count.
@@ -389,7 +390,7 @@ public sealed class TrayApp : Form
     readonly NotifyIcon _tray;
     readonly System.Windows.Forms.Timer _retry = new() { Interval = 5000 };
     readonly System.Windows.Forms.Timer _ui = new() { Interval = 1000 };
-    readonly System.Windows.Forms.ToolStripMenuItem _status, _gsxItem;
+    readonly ToolStripMenuItem _status, _gsxItem;
     readonly EventWaitHandle _showEvent;
     SimClient? _sim;
     SimPosition? _last;
