@@ -107,9 +107,9 @@ public sealed class GsxState
             // An empty read is GSX mid-rewrite: the stamp stays unseen so the next poll reads again.
             if (lines.Count == 0) return false;
             _menuStamp = stamp;
-                        // Starts as a failed match so the title fallback below runs when no
-                        // Facility line holds a gate.
-                        Match m = Match.Empty;
+            // Starts as a failed match so the title fallback below runs when no
+            // Facility line holds a gate.
+            Match m = Match.Empty;
             foreach (var l in lines)
             {
                 var fm = Regex.Match(l, @"Facility\s*\[([^\]]+)\]",
@@ -247,10 +247,10 @@ public sealed class GsxState
     /// </summary>
     public object ToPayload() => new
     {
-            couatl = Couatl, remote = Remote, found = Found, menu_open = MenuOpen,
-            gate = Gate, gate_lat = GateLat.HasValue ? Math.Round(GateLat.Value, 6) : (double?)null,
-            gate_lon = GateLon.HasValue ? Math.Round(GateLon.Value, 6) : (double?)null,
-            title = Title, items = Items, tip = Tip, tip_timeout = TipTimeout, tip_seq = TipSeq, menu_seq = MenuSeq,
+        couatl = Couatl, remote = Remote, found = Found, menu_open = MenuOpen,
+        gate = Gate, gate_lat = GateLat.HasValue ? Math.Round(GateLat.Value, 6) : (double?)null,
+        gate_lon = GateLon.HasValue ? Math.Round(GateLon.Value, 6) : (double?)null,
+        title = Title, items = Items, tip = Tip, tip_timeout = TipTimeout, tip_seq = TipSeq, menu_seq = MenuSeq,
         services = new
         {
             water = (int)_svc[0], catering = (int)_svc[1], cabin = (int)_svc[2],
@@ -286,7 +286,7 @@ public sealed class SimExtras
         wind_dir = (int)Math.Round(WindDir), wind_kt = (int)Math.Round(WindKt),
         oat_c = Math.Round(OatC, 1), tat_c = Math.Round(TatC, 1), slp_hpa = Math.Round(SlpMb, 1),
         com_act_khz = ComActKhz, com_stby_khz = ComStbyKhz,
-        };
+    };
 }
 
 /// <summary>Outcome of one radio tune request.</summary>
