@@ -370,8 +370,7 @@ public sealed partial class SimClient : IDisposable
     /// <summary>EXTERNAL_SYSTEM_SET shows a GSX tooltip, EXTERNAL_SYSTEM_TOGGLE drives the GSX menu.</summary>
     private void OnEvent(SimConnect sender, SIMCONNECT_RECV_EVENT e)
     {
-        var id = (Evts)e.uEventID;
-        switch (id)
+        switch ((Evts)e.uEventID)
         {
             // 1 = toggle the menu, 2 = hide it, 3 = hide it and cancel the GSX menu.
             case Evts.ExtToggle:
