@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace ObvoLio;
 
 /// <summary>A position read from the sim.</summary>
