@@ -207,7 +207,7 @@ public sealed partial class SimClient : IDisposable
         if (string.IsNullOrEmpty(Gsx.Gate)) return;
         string key = GateKey(Gsx.Gate);
         SimPosition? pos = _lastPos;
-        (double, double)? best = null;
+        (double lat, double lon)? best = null;
         double bestDist = double.MaxValue;
         foreach (AptParking p in _aptCache.Values)
             foreach (var (k, la, lo) in p.Spots)
@@ -221,10 +221,10 @@ public sealed partial class SimClient : IDisposable
         // The miss is logged once per gate key, so the 1 Hz retries from the position handler do
         // not flood the log.
         if (best == null) { if (_aptCache.Count > 0 && _lastMiss != key) { _lastMiss = key; Program.Log("Gate '" + Gsx.Gate + "' not found in parking of " + string.Join(",", _aptCache.Select(kv => kv.Key + "(" + kv.Value.Spots.Count + ")"))); } return; }
-        if (Gsx.GateLat != best.Value.Item1) Program.Log($"Gate '{Gsx.Gate}' at {best.Value.Item1:0.000000},{best.Value.Item2:0.000000}");
+        if (Gsx.GateLat != best.Value.lat) Program.Log($"Gate '{Gsx.Gate}' at {best.Value.lat:0.000000},{best.Value.lon:0.000000}");
         if (best.HasValue)
         {
-            Gsx.SetGatePos(best.Value.Item1, best.Value.Item2);
+            Gsx.SetGatePos(best.Value.lat, best.Value.lon);
             GsxChanged?.Invoke();
         }
     }
